@@ -185,10 +185,11 @@ public class MainFormTests
     // Whether the action plays a sound within two seconds.
     private static async Task<bool> Heard(Action action)
     {
+        bool played() => File.Exists(SoundOut) && new FileInfo(SoundOut).Length > 0;
         File.Delete(SoundOut);
         action();
-        for (int i = 0; i < 20 && !(File.Exists(SoundOut) && new FileInfo(SoundOut).Length > 0); i++) await Task.Delay(100);
-        return File.Exists(SoundOut) && new FileInfo(SoundOut).Length > 0;
+        for (int i = 0; i < 20 && !played(); i++) await Task.Delay(100);
+        return played();
     }
 
     // Answers the next close question; fails if none is asked.
