@@ -52,7 +52,11 @@ namespace Microsoft.Web.WebView2.WinForms
             if (source != null) CoreWebView2?.Load(source);
         }
 
-        internal void Show(string text) => document.Text = text;
+        internal void Show(string text, Uri address = null)
+        {
+            document.Text = text;
+            source = address ?? source;
+        }
     }
 }
 
@@ -87,7 +91,8 @@ namespace Microsoft.Web.WebView2.Core
 
         public void NavigateToString(string htmlContent)
         {
-            control.Show(htmlContent);
+            // As with the real control, a document given as a string has the address about:blank.
+            control.Show(htmlContent, new Uri("about:blank"));
             OnUi(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true)));
         }
 
