@@ -31,6 +31,7 @@ namespace NorlaRex
         /// directory. The same holds for the icon and sound files.
         /// </summary>
         private string settingsFile = "pcn_settings.txt";
+        private string operatorUrl = "https://app.monitoring.example/operator.php";
 
         public MainForm()
         {
@@ -86,7 +87,16 @@ namespace NorlaRex
 
             ToolStripMenuItem reloadButton = new ToolStripMenuItem("Перезагрузить страницу", null, (s, e) =>
             {
-                webView.Reload();
+                // The notice page is a string document at about:blank; reloading it would bring back
+                // only the notice, so the operator page is requested again instead.
+                if (webView.Source?.AbsoluteUri == "about:blank")
+                {
+                    webView.Source = new Uri(operatorUrl);
+                }
+                else
+                {
+                    webView.Reload();
+                }
             });
 
             settingsMenu.DropDownItems.Add(soundToggle);
@@ -119,7 +129,7 @@ namespace NorlaRex
             webView.CoreWebView2.WebMessageReceived += CoreWebView2_WebMessageReceived;
 
             // Стартуем на рабочем URL пульта оператора
-            webView.Source = new Uri("https://app.monitoring.example/operator.php");
+            webView.Source = new Uri(operatorUrl);
         }
 
         private void CoreWebView2_NavigationCompleted(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e)
@@ -132,7 +142,7 @@ namespace NorlaRex
                     <svg width='64' height='64' viewBox='0 0 24 24' fill='none' stroke='#ef4444' stroke-width='2' style='margin-bottom:20px;'><path d='M10.29 3.86L1.82 18a2 2 0 0 0 1.71 3h16.94a2 2 0 0 0 1.71-3L13.71 3.86a2 2 0 0 0-3.42 0z'></path><line x1='12' y1='9' x2='12' y2='13'></line><line x1='12' y1='17' x2='12.01' y2='17'></line></svg>
                     <h1 style='color:#ef4444; margin:0 0 10px 0;'>Связь с сервером потеряна</h1>
                     <p style='color:#9ca3af; margin-bottom:30px;'>Проверьте подключение к интернету или доступность сервера Lanvonix.</p>
-                    <button onclick='window.location.reload()' style='padding:12px 24px; background:#3b82f6; color:#fff; border:none; border-radius:6px; cursor:pointer; font-weight:bold; font-size:16px;'>Повторить попытку</button>
+                    <button onclick='window.location.href=""" + operatorUrl + @"""' style='padding:12px 24px; background:#3b82f6; color:#fff; border:none; border-radius:6px; cursor:pointer; font-weight:bold; font-size:16px;'>Повторить попытку</button>
                 </body></html>";
                 
                 // The notice page loads as a successful navigation, so it lands back in this

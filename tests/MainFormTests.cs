@@ -61,8 +61,13 @@ public class MainFormTests
     }
 
     [Fact]
-    public Task Reload_loads_the_current_address_again() => OnUi(async (form, web) =>
+    public Task Reload_loads_the_current_address_again_and_from_the_notice_the_operator_page() => OnUi(async (form, web) =>
     {
+        const string start = "https://app.monitoring.example/operator.php";
+        Assert.Contains("location.href=\"" + start + "\"", Shown(web));
+        form.MainMenuStrip.Items[1].PerformClick();
+        Assert.Equal(start, web.Source.AbsoluteUri);
+        await Until(() => web.CoreWebView2.ExecutedScripts.Count == 2);
         web.Source = Serve();
         await Until(() => requests == 1);
         form.MainMenuStrip.Items[1].PerformClick();
