@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Media;
 using System.IO;
 using System.Drawing;
-using System.Drawing.Imaging;
 
 namespace NorlaRex
 {
