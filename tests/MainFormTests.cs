@@ -148,12 +148,12 @@ public class MainFormTests
 
     // Runs the steps on the one UI thread, once the start navigation has ended. Mono posts every
     // WinForms continuation to the first thread that had a message loop, so all tests share it.
-    private static async Task OnUi(Func<MainForm, WebView2, Task> steps, string? settings = null, byte[]? wav = null)
+    private static async Task OnUi(Func<MainForm, WebView2, Task> steps, byte[]? wav = null)
     {
         var done = new TaskCompletionSource<bool>();
         Ui.Post(async _ =>
         {
-            var form = NewForm(settings, wav);
+            var form = NewForm(wav: wav);
             try
             {
                 form.Show();
